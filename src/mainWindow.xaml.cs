@@ -783,10 +783,10 @@ namespace AreaScanScene
                     {
                         break;
                     }
-                    // Stretches the range, then subtracts 220 * min / range. For example, min 10
+                    // Stretches the range, then subtracts 255 * min / range. For example, min 10
                     // and max 210 give 0 for a pixel of 10 and 255 for 210. Values above 255 are
                     // clamped.
-                    bt = buffin[i * lenW + j + offset] * 255.0f / (maxvalue - minvalue) - 220 * minvalue / (maxvalue - minvalue);
+                    bt = buffin[i * lenW + j + offset] * 255.0f / (maxvalue - minvalue) - 255 * minvalue / (maxvalue - minvalue);
                     if (bt > 255)
                     {
                         bt = 255;
