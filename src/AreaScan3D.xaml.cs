@@ -498,7 +498,7 @@ namespace AreaScanScene
                 mesh.Positions.Add(vec + orig);
                 // V is the boundary row divided by 768, so the face shows only the band of the
                 // slice image that lies between the two boundaries.
-                mesh.TextureCoordinates.Add(new Point(1.0 - 1.0 * x / (iImageWidth - 1), linePointArry1Manual[63][iImageWidth - 1 - x] / 768.0));
+                mesh.TextureCoordinates.Add(new Point(1.0 - 1.0 * x / (iImageWidth - 1), linePointArry1Manual[63][iImageWidth - 1 - x] / realHeight));
             }
             for (int x = 0; x < iImageWidth; x++)
             {
@@ -507,7 +507,7 @@ namespace AreaScanScene
                 Vector3D vec = new Vector3D(X, Y, Z);
                 mesh.Normals.Add(vec);
                 mesh.Positions.Add(vec + orig);
-                mesh.TextureCoordinates.Add(new Point(1.0 - 1.0 * x / (iImageWidth - 1), linePointArry2Manual[63][iImageWidth - 1 - x] / 768.0));
+                mesh.TextureCoordinates.Add(new Point(1.0 - 1.0 * x / (iImageWidth - 1), linePointArry2Manual[63][iImageWidth - 1 - x] / realHeight));
             }
             for (int x = 0; x < iImageWidth - 1; x++)
             {
@@ -556,7 +556,7 @@ namespace AreaScanScene
                 Vector3D vec2 = new Vector3D(X2, Y2, Z2);
                 mesh2.Normals.Add(vec2);
                 mesh2.Positions.Add(vec2 + orig);
-                mesh2.TextureCoordinates.Add(new Point(1.0 - 1.0 * (x2) / (iImageWidth - 1), linePointArry1Manual[0][iImageWidth - 1 - x2] / 768.0));
+                mesh2.TextureCoordinates.Add(new Point(1.0 - 1.0 * (x2) / (iImageWidth - 1), linePointArry1Manual[0][iImageWidth - 1 - x2] / realHeight));
             }
             for (int x2 = 0; x2 < iImageWidth; x2++)
             {
@@ -565,7 +565,7 @@ namespace AreaScanScene
                 Vector3D vec2 = new Vector3D(X2, Y2, Z2);
                 mesh2.Normals.Add(vec2);
                 mesh2.Positions.Add(vec2 + orig);
-                mesh2.TextureCoordinates.Add(new Point(1.0 - 1.0 * (x2) / (iImageWidth - 1), linePointArry2Manual[0][iImageWidth - 1 - x2] / 768.0));
+                mesh2.TextureCoordinates.Add(new Point(1.0 - 1.0 * (x2) / (iImageWidth - 1), linePointArry2Manual[0][iImageWidth - 1 - x2] / realHeight));
             }
 
 
@@ -618,7 +618,7 @@ namespace AreaScanScene
                 mesh4.Positions.Add(vec4 + orig);
                 // U runs 1 to 0 across the 64 slices. V is the boundary row / 768, as on the end
                 // faces.
-                mesh4.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry1Manual[0][63 - z] / 768.0));
+                mesh4.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry1Manual[0][63 - z] / realHeight));
             }
             for (int z = 0; z < 64; z++)
             {
@@ -627,7 +627,7 @@ namespace AreaScanScene
                 Vector3D vec4 = new Vector3D(X4, Y4, Z4);
                 mesh4.Normals.Add(vec4);
                 mesh4.Positions.Add(vec4 + orig);
-                mesh4.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry2Manual[0][63 - z] / 768.0));
+                mesh4.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry2Manual[0][63 - z] / realHeight));
             }
 
             for (int z = 0; z < 63; z++)
@@ -674,7 +674,7 @@ namespace AreaScanScene
                 Vector3D vec5 = new Vector3D(X5, Y5, Z5);
                 mesh5.Normals.Add(vec5);
                 mesh5.Positions.Add(vec5 + orig);
-                mesh5.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry1Manual[iImageWidth - 1][63 - z] / 768.0));
+                mesh5.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry1Manual[iImageWidth - 1][63 - z] / realHeight));
             }
             for (int z = 0; z < 64; z++)
             {
@@ -683,7 +683,7 @@ namespace AreaScanScene
                 Vector3D vec5 = new Vector3D(X5, Y5, Z5);
                 mesh5.Normals.Add(vec5);
                 mesh5.Positions.Add(vec5 + orig);
-                mesh5.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry2Manual[iImageWidth - 1][63 - z] / 768.0));
+                mesh5.TextureCoordinates.Add(new Point(1.0 - (double)z / 63, ClinePointArry2Manual[iImageWidth - 1][63 - z] / realHeight));
             }
 
             for (int z = 0; z < 63; z++)
