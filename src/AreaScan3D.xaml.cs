@@ -805,11 +805,10 @@ namespace AreaScanScene
         public static extern unsafe int memcpy(byte* dst, byte* src, int count);
 
         /// <summary>
-        /// Fills a 1078-byte 8-bit BMP prefix for the given size. Every call above passes the row
-        /// count first and the column count second.
+        /// Fills a 1078-byte 8-bit BMP prefix for an image of imgHeight rows and imgWidth columns.
         /// </summary>
         [DllImport("opencvUsb30.dll", EntryPoint = "bmpHeadAcq")]
-        public static extern void bmpHeadAcq(byte[] buffImgHead, int imgWidth, int imgHeight);
+        public static extern void bmpHeadAcq(byte[] buffImgHead, int imgHeight, int imgWidth);
 
         #endregion
     }
