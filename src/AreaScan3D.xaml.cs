@@ -389,8 +389,7 @@ namespace AreaScanScene
             }
             wb.Lock();
 
-            long backBuffer = (long)wb.BackBuffer;
-            Marshal.Copy(data, 0, (IntPtr)backBuffer, (int)Math.Min((long)data.Length, (long)height * wb.BackBufferStride));
+            Marshal.Copy(data, 0, wb.BackBuffer, (int)Math.Min(data.Length, (long)height * wb.BackBufferStride));
             long stride = wb.BackBufferStride;
             unsafe
             {
