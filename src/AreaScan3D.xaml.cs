@@ -103,7 +103,6 @@ namespace AreaScanScene
             for (int i = 0; i < 64; i++)
             {
                 layerFilePath[i] = new string[4];
-                layerFilePath[i] = new string[4];
                 linePointArry1Manual[i] = new double[iImageWidth];
                 linePointArry2Manual[i] = new double[iImageWidth];
 
