@@ -426,14 +426,14 @@ namespace AreaScanScene
             ///// 
             ///// Enface Read 
             ///// 
-            byte[] byteFIFO;
+            byte[] enfaceBuff;
             using (FileStream fsSource = File.OpenRead(enfaceImagePath))
             {
-                byteFIFO = new byte[fsSource.Length];
-                fsSource.Read(byteFIFO, 0, byteFIFO.Length);
+                enfaceBuff = new byte[fsSource.Length];
+                fsSource.Read(enfaceBuff, 0, enfaceBuff.Length);
             }
-            ImageBrush gradientBrush = new ImageBrush(CreateGray8ImageFromByte(byteFIFO));
-            dfMaterial.Brush = gradientBrush;
+            ImageBrush enfaceBrush = new ImageBrush(CreateGray8ImageFromByte(enfaceBuff));
+            dfMaterial.Brush = enfaceBrush;
             mGeometry.Material = dfMaterial;
             mGeometry.BackMaterial = dfMaterial;
 
@@ -451,8 +451,8 @@ namespace AreaScanScene
             ModelUIElement3D modelPlane2 = new ModelUIElement3D();
             GeometryModel3D mGeometry2 = new GeometryModel3D();
             DiffuseMaterial dfMaterial2 = new DiffuseMaterial();
-            ImageBrush gradientBrush2 = new ImageBrush(CreateGray8ImageFromByte(tmpSecondEnfacebuff));
-            dfMaterial2.Brush = gradientBrush2;
+            ImageBrush secondEnfaceBrush = new ImageBrush(CreateGray8ImageFromByte(tmpSecondEnfacebuff));
+            dfMaterial2.Brush = secondEnfaceBrush;
             mGeometry2.Material = dfMaterial2;
             mGeometry2.BackMaterial = dfMaterial2;
 
